@@ -247,6 +247,7 @@ namespace ClipWeaver
                         FPS = info.FPS,
                         DurationStr = FormatDuration(info.DurationSec),
                         DurationSec = info.DurationSec,
+                        HasAudio = info.HasAudio,
                         Width = info.W,
                         Height = info.H
                     };
@@ -257,9 +258,9 @@ namespace ClipWeaver
             UpdateUIState();
         }
 
-        private async Task<(string Codec, string Resolution, string FPS, double DurationSec, int W, int H)> GetVideoInfo(string path)
+        private async Task<(string Codec, string Resolution, string FPS, double DurationSec, int W, int H, bool HasAudio)> GetVideoInfo(string path)
         {
-            (string Codec, string Resolution, string FPS, double DurationSec, int W, int H) result = ("unknown", "unknown", "unknown", 0.0, 0, 0);
+            (string Codec, string Resolution, string FPS, double DurationSec, int W, int H, bool HasAudio) result = ("unknown", "unknown", "unknown", 0.0, 0, 0, false);
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo
@@ -293,6 +294,12 @@ namespace ClipWeaver
                         double.TryParse(lines[1].Trim(), out double d);
                         result.Item4 = d;
                     }
+                }
+
+                psi.Arguments = $"-v error -select_streams a:0 -show_entries stream=codec_type -of csv=p=0 \"{path}\"";
+                using (Process? p = Process.Start(psi))
+                {
+                    result.HasAudio = (await (p?.StandardOutput.ReadToEndAsync() ?? Task.FromResult(""))).Trim().Length > 0;
                 }
             }
             catch { }
@@ -471,9 +478,11 @@ namespace ClipWeaver
                 {
                     // 縦横の歪み補正と黒帯(pad)の追加
                     filter.Append($"[{i}:v]scale={targetW}:{targetH}:force_original_aspect_ratio=decrease,pad={targetW}:{targetH}:(ow-iw)/2:(oh-ih)/2,setsar=1[v{i}];");
+                    // 音声のない動画には無音を補う
+                    if (!videoFiles[i].HasAudio) filter.Append($"anullsrc=d={videoFiles[i].DurationSec.ToString(System.Globalization.CultureInfo.InvariantCulture)}[a{i}];");
                 }
                 
-                for (int i = 0; i < videoFiles.Count; i++) filter.Append($"[v{i}][{i}:a]");
+                for (int i = 0; i < videoFiles.Count; i++) filter.Append(videoFiles[i].HasAudio ? $"[v{i}][{i}:a]" : $"[v{i}][a{i}]");
                 filter.Append($"concat=n={videoFiles.Count}:v=1:a=1[v][a]\" ");
                 
                 inputs.Append(filter);
@@ -569,5 +578,6 @@ namespace ClipWeaver
         public double DurationSec { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
+        public bool HasAudio { get; set; }
     }
 }
