@@ -319,8 +319,10 @@ namespace ClipWeaver
                 bool sameCodec = videoFiles.Select(v => v.Codec).Distinct().Count() == 1;
                 bool sameRes = videoFiles.Select(v => v.Resolution).Distinct().Count() == 1;
                 bool sameFps = videoFiles.Select(v => v.FPS).Distinct().Count() == 1;
+                // 高速結合は先頭の動画のストリーム構成に従うため、先頭に音声がないと後続の音声が失われる
+                bool audioKept = videoFiles[0].HasAudio || !videoFiles.Any(v => v.HasAudio);
 
-                if (sameCodec && sameRes && sameFps && videoFiles[0].Codec != "unknown")
+                if (sameCodec && sameRes && sameFps && audioKept && videoFiles[0].Codec != "unknown")
                 {
                     LblMode.Text = "モード: 高速結合 (無劣化)";
                     LblMode.Foreground = System.Windows.Media.Brushes.Black;
@@ -358,12 +360,14 @@ namespace ClipWeaver
         {
             int idx = VideoDataGrid.SelectedIndex;
             if (idx > 0) videoFiles.Move(idx, idx - 1);
+            UpdateUIState();
         }
 
         private void MoveDown_Click(object sender, RoutedEventArgs e)
         {
             int idx = VideoDataGrid.SelectedIndex;
             if (idx >= 0 && idx < videoFiles.Count - 1) videoFiles.Move(idx, idx + 1);
+            UpdateUIState();
         }
 
         private void BrowseDir_Click(object sender, RoutedEventArgs e)
