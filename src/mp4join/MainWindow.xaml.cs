@@ -282,17 +282,17 @@ namespace ClipWeaver
                         var parts = lines[0].Split(',').Select(s => s.Trim()).ToArray();
                         if (parts.Length >= 4)
                         {
-                            result.Item1 = parts[0];
+                            result.Codec = parts[0];
                             result.W = int.TryParse(parts[1], out int w) ? w : 0;
                             result.H = int.TryParse(parts[2], out int h) ? h : 0;
-                            result.Item2 = $"{result.W}x{result.H}";
-                            result.Item3 = parts[3];
+                            result.Resolution = $"{result.W}x{result.H}";
+                            result.FPS = parts[3];
                         }
                     }
                     if (lines.Length >= 2)
                     {
                         double.TryParse(lines[1].Trim(), out double d);
-                        result.Item4 = d;
+                        result.DurationSec = d;
                     }
                 }
 
