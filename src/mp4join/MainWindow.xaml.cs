@@ -101,10 +101,6 @@ namespace ClipWeaver
             return false;
         }
 
-        private void RegisterToPath(string binPath)
-        {
-        }
-
         private async Task DownloadFFmpeg()
         {
             // モダンなLibraryを使わない完全自作ダウンロードロジック
@@ -384,11 +380,6 @@ namespace ClipWeaver
                 TxtOutputDir.Text = outputDir;
                 SaveSettings();
             }
-        }
-
-        private async Task ToggleMerge()
-        {
-            if (isMerging) StopMerging(); else await MergeVideos();
         }
 
         private async void BtnMerge_Click(object sender, RoutedEventArgs e)
