@@ -427,8 +427,7 @@ namespace ClipWeaver
 
             isMerging = true;
             BtnMerge.Content = "結合を停止する";
-            string outputFile = TxtOutputName.Text;
-            string outputPath = System.IO.Path.Combine(outputDir, outputFile);
+            string outputPath = System.IO.Path.Combine(outputDir, TxtOutputName.Text);
 
             if (LblMode.Text.Contains("高速"))
             {
@@ -468,7 +467,7 @@ namespace ClipWeaver
                 StringBuilder inputs = new StringBuilder("-fflags +genpts ");
                 foreach (var v in videoFiles) inputs.Append($"-i \"{v.Path}\" ");
                 
-                StringBuilder filter = new StringBuilder($"-filter_complex \"");
+                StringBuilder filter = new StringBuilder("-filter_complex \"");
                 for (int i = 0; i < videoFiles.Count; i++)
                 {
                     // 縦横の歪み補正と黒帯(pad)の追加
@@ -544,7 +543,7 @@ namespace ClipWeaver
 
         private double ParseTimeToSec(string time)
         {
-            try { var ts = TimeSpan.Parse(time); return ts.TotalSeconds; } catch { return 0; }
+            try { return TimeSpan.Parse(time).TotalSeconds; } catch { return 0; }
         }
 
         private string FormatDuration(double sec)
